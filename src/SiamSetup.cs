@@ -116,8 +116,7 @@ static class SiamSetup
     {
         // Late binding through the ProgID avoids a compile-time COM reference; it throws if
         // WScript.Shell is unavailable, which the form's catch reports.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic sh = Activator.CreateInstance(t);
+        dynamic sh = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic lnk = sh.CreateShortcut(path);
         lnk.TargetPath = target;
         lnk.Arguments = args;
