@@ -198,13 +198,16 @@ static class SiamSetup
         // Passing false means a missing key is not an error.
         try { Registry.CurrentUser.DeleteSubKeyTree(KEY, false); } catch { }
 
+        if (!quiet)
+            MessageBox.Show("ถอนการติดตั้งเรียบร้อย", NAME,
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
+
         // The exe cannot delete itself while running: hand the directory to a
         // detached cmd that waits for us to exit.
         try
         {
-            // The cmd gets 2 seconds before rmdir so this process can exit first; if the exe is
-            // still running then, the locked exe and its directory stay on disk and nothing
-            // reports it.
+            // The cmd gets 2 seconds before rmdir so this process, which exits right after
+            // starting it, is gone first.
             Process.Start(new ProcessStartInfo("cmd.exe",
                 "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Dir + "\"")
             {
@@ -213,10 +216,6 @@ static class SiamSetup
             });
         }
         catch { }
-
-        if (!quiet)
-            MessageBox.Show("ถอนการติดตั้งเรียบร้อย", NAME,
-                MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     class SetupForm : Form

@@ -167,4 +167,31 @@ public class SiamSetupTests : IDisposable
         for (int i = 0; i < 100 && Directory.Exists(Dir); i++) Thread.Sleep(100);
         Assert.False(Directory.Exists(Dir));
     }
+
+    [Fact]
+    public void UninstallAsksThenRemovesTheFolderOnlyAfterItsLastMessage()
+    {
+        Run(Setup, "--quiet");
+
+        using Process p = Start(Installed, "--uninstall");
+        // Return answers the question, and later the done message, with its default button.
+        void Answer()
+        {
+            Xdotool("windowfocus", "--sync",
+                Xdotool("search", "--sync", "--onlyvisible", "--name", "Siam Legends Online").Split('\n')[0]);
+            Xdotool("key", "Return");
+        }
+        Answer();
+        for (int i = 0; i < 100 && File.Exists(DesktopLnk); i++) Thread.Sleep(100);
+        Assert.False(File.Exists(DesktopLnk));
+
+        // The done message stays up longer than the helper's wait; the exe is still running.
+        Thread.Sleep(3000);
+        Assert.True(Directory.Exists(Dir));
+        Answer();
+        Assert.True(p.WaitForExit(30_000), "SiamSetup.exe did not exit");
+
+        for (int i = 0; i < 100 && Directory.Exists(Dir); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(Dir));
+    }
 }
